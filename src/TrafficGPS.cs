@@ -724,7 +724,7 @@ namespace ParkingGame.Traffic_v2
 				// replaced by the car position.
 				for (int j = i == 0 ? ClosestPoint.pointId : 0; j < path[i].points.Count; j++)
 				{
-					if (j == TargetPoint.pointId)
+					if (path[i].points[j] == TargetPoint)
 					{
 						return;
 					}
@@ -853,7 +853,7 @@ namespace ParkingGame.Traffic_v2
 						if (turnDirection == Direction.Right)
 						{
 							arrowRotationXAngle *= -1;
-							pathArrowsPositions[i].position.y -= arrowRotationXAngle / 45f;
+							pathArrowsPositions[i].position.y += arrowRotationXAngle / 45f;
 						}
 						else
 						{
@@ -906,6 +906,10 @@ namespace ParkingGame.Traffic_v2
 
 		private void ClearPathArrows()
 		{
+			for (int i = 0; i < _arrowPoolRenderers.Count; i++)
+			{
+				_arrowPoolRenderers[i].enabled = false;
+			}
 		}
 
 		private void DrawPathOnRoad()
