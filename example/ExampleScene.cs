@@ -174,6 +174,20 @@ namespace Example
 		}
 
 		/// <summary>
+		/// The renderers of the GPS's pooled arrows.
+		/// </summary>
+		public Renderer[] Arrows()
+		{
+			var pool = gps.transform;
+			var renderers = new Renderer[pool.childCount];
+			for (int i = 0; i < renderers.Length; i++)
+			{
+				renderers[i] = pool.GetChild(i).GetComponent<Renderer>();
+			}
+			return renderers;
+		}
+
+		/// <summary>
 		/// Runs one frame, then sends the vehicle the trigger messages for the crossing's box.
 		/// </summary>
 		public void Frame(float deltaTime)

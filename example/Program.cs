@@ -65,7 +65,7 @@ namespace Example
 				{
 					Print($"GPS route {string.Join(" > ", gps.path.Select(g => g.name))}; vehicle on {Lane(gps.ClosestPoint)} point {gps.ClosestPoint?.pointId}, " +
 					      $"time on curve {gps.TimeOnCurve:0.00}, on crossroad {gps.isPlayerOnCrossroad}, upstream {gps.isPlayerDrivingUpstream}; " +
-					      $"arrows shown {Arrows(gps, null)}, highlighted {Arrows(gps, gps.highlightArrowMaterial)}");
+					      $"arrows shown {Arrows(null)}, highlighted {Arrows(gps.highlightArrowMaterial)}");
 				}
 				if (frame == 200)
 				{
@@ -136,10 +136,9 @@ namespace Example
 			return point != null ? _scene.trafficManager.trafficGroups[point.groupId].name : "none";
 		}
 
-		private static int Arrows(TrafficGPS gps, Material material)
+		private static int Arrows(Material material)
 		{
-			return Enumerable.Range(0, gps.transform.childCount).Select(i => gps.transform.GetChild(i).GetComponent<Renderer>())
-				.Count(r => r.enabled && (material == null || r.sharedMaterial == material));
+			return _scene.Arrows().Count(r => r.enabled && (material == null || r.sharedMaterial == material));
 		}
 
 		private static void Print(string text)

@@ -26,17 +26,6 @@ namespace Tests
 			}
 		}
 
-		public static Renderer[] Arrows(this ExampleScene scene)
-		{
-			var pool = scene.gps.transform;
-			var renderers = new Renderer[pool.childCount];
-			for (int i = 0; i < renderers.Length; i++)
-			{
-				renderers[i] = pool.GetChild(i).GetComponent<Renderer>();
-			}
-			return renderers;
-		}
-
 		// Plays until the condition holds, for at most two light cycles.
 		public static void RunUntil(this ExampleScene scene, Func<bool> condition)
 		{
