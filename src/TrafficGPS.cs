@@ -140,8 +140,9 @@ namespace ParkingGame.Traffic_v2
 			ClearPathArrows();
 			isPlayerOnCrossroad = false;
 			// Stops a pending PathUpdate and the previous ArrowsEffect loop so only one highlight
-			// loop runs per vehicle.
+			// loop runs per vehicle. Update must not wait any longer for the stopped PathUpdate.
 			StopAllCoroutines();
+			_isUpdating = false;
 
 			if (GameManager.Instance.Vehicle != null &&
 			    GameManager.Instance.Vehicle.GetComponent<GPSPlayerCar>() == null)
@@ -211,6 +212,7 @@ namespace ParkingGame.Traffic_v2
 			_result.Clear();
 			trafficQuadTree.QueryRange(_targetSearchBounds, ref _result);
 
+			TargetPoint = null;
 			float minDistance = float.PositiveInfinity;
 			for (int i = 0; i < _result.Count; i++)
 			{
@@ -246,6 +248,12 @@ namespace ParkingGame.Traffic_v2
 			}
 			else
 			{
+				// No target, so the old route and its arrows are dropped too.
+				_targetGroup = null;
+				_currentPathArrowCount = 0;
+				StartGroup = null;
+				FindClosestTrafficPointsToPlayer(true);
+
 				if (destinationTargetMinimap != null)
 				{
 					destinationTargetMinimap.gameObject.SetActive(false);
@@ -320,9 +328,9 @@ namespace ParkingGame.Traffic_v2
 			if (drawPath)
 			{
 				GetPathArrowPositions();
-
-				_isUpdating = false;
 			}
+
+			_isUpdating = false;
 
 			if (useMap)
 			{
@@ -459,7 +467,7 @@ namespace ParkingGame.Traffic_v2
 				int start = 0;
 				for (int i = 0; i < pathArrowsPositions.Length && i < _currentPathArrowCount; i++)
 				{
-					if (pathArrowsPositions[i].groupId != ClosestPoint.groupId
+					if (ClosestPoint == null || pathArrowsPositions[i].groupId != ClosestPoint.groupId
 					    || pathArrowsPositions[i].pointId > ClosestPoint.pointId 
 					    || (pathArrowsPositions[i].pointId == ClosestPoint.pointId
 					        && pathArrowsPositions[i].time >= TimeOnCurve)
@@ -754,10 +762,10 @@ namespace ParkingGame.Traffic_v2
 			float playerTrafficPointDist = 0;
 
 			// Reuses the old offset along the player's group so rebuilt arrows keep their spacing
-			// instead of jumping.
+			// instead of jumping. Off every lane there is no such group.
 			for (int i = 0; i < _currentPathArrowCount; i++)
 			{
-				if (pathArrowsPositions[i].groupId == ClosestPoint.groupId)
+				if (ClosestPoint != null && pathArrowsPositions[i].groupId == ClosestPoint.groupId)
 				{
 					playerTrafficPointDist = pathArrowsPositions[i].distance;
 					break;

@@ -31,6 +31,17 @@ namespace Tests
 			Assert.Null(scene.gps.TargetPoint);
 			Assert.False(scene.gps.destinationTargetMinimap.gameObject.activeSelf);
 			Assert.False(scene.gps.destinationTargetMap.gameObject.activeSelf);
+
+			// After an earlier target, the target and its route are dropped too.
+			scene.gps.FindAndSetTargetPoint(new Vector3(2f, 0f, 30f), 10f);
+			scene.Run(0.5f);
+			scene.gps.FindAndSetTargetPoint(new Vector3(200f, 0f, 200f), 10f);
+			scene.Run(0.5f);
+			Assert.Null(scene.gps.TargetPoint);
+			Assert.False(scene.gps.destinationTargetMinimap.gameObject.activeSelf || scene.gps.destinationTargetMap.gameObject.activeSelf);
+			Assert.Empty(scene.gps.path);
+			Assert.Empty(scene.gps.pathPointsPositions);
+			Assert.DoesNotContain(scene.Arrows(), arrow => arrow.enabled);
 		}
 
 		[Fact]
@@ -124,6 +135,21 @@ namespace Tests
 			Assert.Contains(arrows, a => a.groupId == bottomIn && a.pointId == 2 && a.position.y < -0.1f);
 			var after = arrows.First(a => a.groupId == scene.lanes["RightOut"].groupId && a.pointId == 1);
 			Assert.True((after.rotation * Vector3.forward).x > 0.99f);
+
+			// A new target with the vehicle off every lane, first with the arrows not drawn: the
+			// highlight goes on, and the map path is dropped.
+			gps.drawPath = false;
+			scene.vehicle.transform.position = new Vector3(30f, 0f, -30f);
+			gps.FindAndSetTargetPoint(new Vector3(25f, 0f, -2f), 5f);
+			scene.Run(0.5f);
+			gps.drawPath = true;
+			scene.vehicle.transform.position = new Vector3(2f, 0f, -40f);
+			scene.Run(0.5f);
+			Assert.NotEmpty(gps.pathPointsPositions);
+			scene.vehicle.transform.position = new Vector3(30f, 0f, -30f);
+			gps.FindAndSetTargetPoint(new Vector3(25f, 0f, -2f), 5f);
+			scene.Run(0.5f);
+			Assert.Empty(gps.pathPointsPositions);
 		}
 
 		[Fact]
@@ -165,11 +191,23 @@ namespace Tests
 			scene.Run(0.1f);
 			Assert.True(gps.isPlayerOnCrossroad);
 
-			// Loading the vehicle again resets the GPS.
+			// Loading the vehicle again resets the GPS, here while the update for a new segment is
+			// pending, and the GPS goes on following, with the arrows drawn or not.
+			scene.vehicle.transform.position = new Vector3(2f, 0f, -30f);
+			gps.FindAndSetTargetPoint(new Vector3(2f, 0f, 30f), 10f);
 			GameManager.Instance.Vehicle = scene.vehicle;
 			Assert.False(gps.isPlayerOnCrossroad);
 			Assert.Empty(gps.path);
 			Assert.DoesNotContain(scene.Arrows(), arrow => arrow.enabled);
+			scene.Run(0.5f);
+			Assert.Same(scene.lanes["BottomIn"].points[0], gps.ClosestPoint);
+
+			gps.drawPath = false;
+			scene.vehicle.transform.position = new Vector3(2f, 0f, -15f);
+			scene.Run(0.5f);
+			scene.vehicle.transform.position = new Vector3(2f, 0f, -30f);
+			scene.Run(0.5f);
+			Assert.Same(scene.lanes["BottomIn"].points[0], gps.ClosestPoint);
 		}
 
 		[Fact]
