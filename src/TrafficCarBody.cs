@@ -55,6 +55,12 @@ namespace ParkingGame.Traffic_v2 {
 
         // Called every frame.
         private void Update() {
+            // A car that crashes while already out of view gets no new invisible event, so its
+            // time is saved here.
+            if (!visible) {
+                OnBecameInvisible();
+            }
+
             // If despawning is enabled then check how long car has been crashed.
             if (_car.Crashed && despawnAfterCrash && GameManager.Instance.ElapsedTime >= _invisibleStartTime + invisibleTime && _saveTime == false) {
                 // Runs only after a crashed car has left view and its timer was saved; 3 seconds

@@ -155,6 +155,7 @@ namespace ParkingGame.Traffic_v2
 
 		private void OnDestroy()
 		{
+			GameManager.Instance.LevelLoaded -= BuildTrafficQuadTree;
 			GameManager.Instance.VehicleLoaded -= HandleLevelLoaded;
 		}
 
@@ -706,9 +707,11 @@ namespace ParkingGame.Traffic_v2
 					}
 
 					// Adds a point before the group's first point, pushed away from it by half the
-					// crossing's connection range.
+					// crossing's connection range. The new length goes on a copy of the first point,
+					// as the lane's own point is shared by every route.
 					PathPoints.Insert(0, PathPoints[0].Copy());
 					PathPoints[0].cachedGlobalPosition += moveBy;
+					PathPoints[1] = PathPoints[1].Copy();
 					PathPoints[1].transitionLength = (PathPoints[0].cachedGlobalPosition - PathPoints[1].cachedGlobalPosition).magnitude;
 
 					insertPoints = true;
@@ -905,7 +908,7 @@ namespace ParkingGame.Traffic_v2
 
 			// The last arrow has no successor to look at, so it copies the previous arrow's
 			// rotation.
-			if (_currentPathArrowCount > 2)
+			if (_currentPathArrowCount > 1)
 			{
 				pathArrowsPositions[_currentPathArrowCount - 1].rotation =
 					pathArrowsPositions[_currentPathArrowCount - 2].rotation;
