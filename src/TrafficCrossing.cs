@@ -352,7 +352,7 @@ namespace ParkingGame.Traffic_v2
             switch (lightsStates[id])
             {
                 case LightState.Green:
-                    return new Color(0f, 7f / 10f, 0f);
+                    return new Color(0f, 0.7f, 0f);
                 case LightState.Red:
                     return Color.red;
                 case LightState.Yellow:
@@ -481,13 +481,13 @@ namespace ParkingGame.Traffic_v2
                 // The light must be Green; Yellow and YellowAndRed count as stop. A car already in
                 // this lane's queue never passes here, because queued cars are released only by
                 // NotifySingleSideLine.
-                bool cond = lightsStates[(int)group.incomingSide]
+                bool canEnter = lightsStates[(int)group.incomingSide]
                     == LightState.Green
                     && !carQueue[group.incomingSide][j].Contains(car)
                     && (carQueue[group.incomingSide][j].IndexOf(car) < 1)
                     && CanDrive(car, j, group.incomingSide, true);
                 
-                if (!cond)
+                if (!canEnter)
                 {
                     // Both branches register the car, so this query has side effects. A refused
                     // car joins the back of the lane queue; an accepted one goes onto the
@@ -498,7 +498,7 @@ namespace ParkingGame.Traffic_v2
                 {
                     AddCarToCrossRoad(car, j, group.incomingSide);
                 }
-                return cond;
+                return canEnter;
             }
 
             return false;
@@ -637,7 +637,7 @@ namespace ParkingGame.Traffic_v2
 
             // This runs before the turn checks. On success it clears waitingFor, and a turn check
             // may set it again.
-            if (!CheckIfOutgointGroupIsFree(car, line, side, register))
+            if (!CheckIfOutgoingGroupIsFree(car, line, side, register))
             {
                 return false;
             }
@@ -660,7 +660,7 @@ namespace ParkingGame.Traffic_v2
             }
         }
 
-        private bool CheckIfOutgointGroupIsFree(TrafficCarBehaviour car, int line, CrossroadSide side, bool register)
+        private bool CheckIfOutgoingGroupIsFree(TrafficCarBehaviour car, int line, CrossroadSide side, bool register)
         {
             TrafficLineGroup outTrafficLineGroup = null;
             // A new request at the stop line is compared against the car's next group; a release
@@ -677,11 +677,11 @@ namespace ParkingGame.Traffic_v2
             
             for (int i = 0; i < 4; ++i)
             {
-                var sidedQueue = carsOnCrossroad[(CrossroadSide)i];
+                var sideCarsOnCrossroad = carsOnCrossroad[(CrossroadSide)i];
 
                 int count = 0;
 
-                for (int j = 0; j < sidedQueue.Count; ++j)
+                for (int j = 0; j < sideCarsOnCrossroad.Count; ++j)
                 {
                     // Cars in the caller's own lane are not compared.
                     if (i == (int)side && line == j)
@@ -694,10 +694,10 @@ namespace ParkingGame.Traffic_v2
                     }
                     else
                     {
-                        var lineQueue = sidedQueue[j];
-                        for (int q = 0; q < lineQueue.Count; ++q)
+                        var lineCarsOnCrossroad = sideCarsOnCrossroad[j];
+                        for (int q = 0; q < lineCarsOnCrossroad.Count; ++q)
                         {
-                            TrafficLineGroup tlg = ((RouteWrapperTraffic_v2)lineQueue[q].RouteWrapper).GetCurrentGroup();
+                            TrafficLineGroup tlg = ((RouteWrapperTraffic_v2)lineCarsOnCrossroad[q].RouteWrapper).GetCurrentGroup();
                             // The car is refused when a car from another lane already on the
                             // crossing is in the same group, so two lanes do not enter one
                             // outgoing group together.
