@@ -630,9 +630,9 @@ namespace ParkingGame.Traffic_v2
 		/// Walks parent links back from the target and inserts at the front, so PathPoints and path
 		/// end in travel order. The parent links are cleared on the way.
 		/// </summary>
-		private void ReconstructPath(TrafficLineGroup startGroup)
+		private void ReconstructPath(TrafficLineGroup targetGroup)
 		{
-			TrafficLineGroup current = startGroup;
+			TrafficLineGroup current = targetGroup;
 			bool insertPoints = false;
 
 			while (current != null)
@@ -689,21 +689,21 @@ namespace ParkingGame.Traffic_v2
 
 				path.Insert(0, current);
 
-				TrafficLineGroup tmpNext = current.aStarParent;
+				TrafficLineGroup parent = current.aStarParent;
 				current.aStarParent = null;
 
 				//crossroad case
-				if (tmpNext != null && tmpNext.incomingSide == current.outgoingSide && tmpNext.crossing != null)
+				if (parent != null && parent.incomingSide == current.outgoingSide && parent.crossing != null)
 				{
 					Vector3 moveBy = (PathPoints[0].position - PathPoints[1].position).normalized;
 
-					if (tmpNext.incomingSide == CrossroadSide.Left || tmpNext.incomingSide == CrossroadSide.Right)
+					if (parent.incomingSide == CrossroadSide.Left || parent.incomingSide == CrossroadSide.Right)
 					{
-						moveBy *= (tmpNext.crossing.connectionRange.x * 0.5f);
+						moveBy *= (parent.crossing.connectionRange.x * 0.5f);
 					}
 					else
 					{
-						moveBy *= (tmpNext.crossing.connectionRange.y * 0.5f);
+						moveBy *= (parent.crossing.connectionRange.y * 0.5f);
 					}
 
 					// Adds a point before the group's first point, pushed away from it by half the
@@ -717,7 +717,7 @@ namespace ParkingGame.Traffic_v2
 					insertPoints = true;
 				}
 
-				current = tmpNext;
+				current = parent;
 			}
 		}
 
@@ -780,10 +780,10 @@ namespace ParkingGame.Traffic_v2
 				return;
 			}
 
-			int ptrafId = 0;
+			int pathPointIndex = 0;
 			// The highlighted arrow's data is kept so the pulse can continue on the matching
 			// rebuilt arrow.
-			GPSArrowData tmpData = pathArrowsPositions[_currentHighlightArrow];
+			GPSArrowData previousHighlight = pathArrowsPositions[_currentHighlightArrow];
 			pathArrowsPositions[_currentHighlightArrow].state = ArrowState.Default;
 			bool hasHighlightedArrow = false;
 
@@ -793,42 +793,42 @@ namespace ParkingGame.Traffic_v2
 			{
 				// Stops when no segment is left, or at the target when it lies ahead on the
 				// player's own group.
-				if (PathPoints.Count <= ptrafId + 1 || PathPoints[ptrafId] == TargetPoint &&
+				if (PathPoints.Count <= pathPointIndex + 1 || PathPoints[pathPointIndex] == TargetPoint &&
 				    TargetPoint.groupId == ClosestPoint.groupId && ClosestPoint.pointId <= TargetPoint.pointId)
 				{
 					break;
 				}
 
-				switch (PathPoints[ptrafId + 1].transitionType)
+				switch (PathPoints[pathPointIndex + 1].transitionType)
 				{
 					case TransitionType.Line:
-						pathArrowsPositions[i].position = Vector3.Lerp(PathPoints[ptrafId].cachedGlobalPosition,
-							PathPoints[ptrafId + 1].cachedGlobalPosition, playerTrafficPointDist / PathPoints[ptrafId + 1].transitionLength);
+						pathArrowsPositions[i].position = Vector3.Lerp(PathPoints[pathPointIndex].cachedGlobalPosition,
+							PathPoints[pathPointIndex + 1].cachedGlobalPosition, playerTrafficPointDist / PathPoints[pathPointIndex + 1].transitionLength);
 						break;
 					case TransitionType.CurveBezier2:
-						pathArrowsPositions[i].position = TrafficUtils.Bezier2(PathPoints[ptrafId].cachedGlobalPosition,
-							PathPoints[ptrafId + 1].cachedGlobalPosition,
-							PathPoints[ptrafId + 1].curvePoint1,
-							playerTrafficPointDist / PathPoints[ptrafId + 1].transitionLength);
+						pathArrowsPositions[i].position = TrafficUtils.Bezier2(PathPoints[pathPointIndex].cachedGlobalPosition,
+							PathPoints[pathPointIndex + 1].cachedGlobalPosition,
+							PathPoints[pathPointIndex + 1].curvePoint1,
+							playerTrafficPointDist / PathPoints[pathPointIndex + 1].transitionLength);
 						break;
 					case TransitionType.CurveBezier3:
-						pathArrowsPositions[i].position = TrafficUtils.Bezier3(PathPoints[ptrafId].cachedGlobalPosition,
-							PathPoints[ptrafId + 1].cachedGlobalPosition,
-							PathPoints[ptrafId + 1].curvePoint1, PathPoints[ptrafId + 1].curvePoint2,
-							playerTrafficPointDist / PathPoints[ptrafId + 1].transitionLength);
+						pathArrowsPositions[i].position = TrafficUtils.Bezier3(PathPoints[pathPointIndex].cachedGlobalPosition,
+							PathPoints[pathPointIndex + 1].cachedGlobalPosition,
+							PathPoints[pathPointIndex + 1].curvePoint1, PathPoints[pathPointIndex + 1].curvePoint2,
+							playerTrafficPointDist / PathPoints[pathPointIndex + 1].transitionLength);
 						break;
 				}
 
 				pathArrowsPositions[i].distance = playerTrafficPointDist;
-				pathArrowsPositions[i].time = playerTrafficPointDist / PathPoints[ptrafId + 1].transitionLength;
-				pathArrowsPositions[i].pointId = PathPoints[ptrafId].pointId;
-				pathArrowsPositions[i].groupId = PathPoints[ptrafId].groupId;
+				pathArrowsPositions[i].time = playerTrafficPointDist / PathPoints[pathPointIndex + 1].transitionLength;
+				pathArrowsPositions[i].pointId = PathPoints[pathPointIndex].pointId;
+				pathArrowsPositions[i].groupId = PathPoints[pathPointIndex].groupId;
 				
 				if (!hasHighlightedArrow)
 				{
-					if (tmpData.pointId == pathArrowsPositions[i].pointId &&
-					    tmpData.groupId == pathArrowsPositions[i].groupId &&
-					    tmpData.time == pathArrowsPositions[i].time)
+					if (previousHighlight.pointId == pathArrowsPositions[i].pointId &&
+					    previousHighlight.groupId == pathArrowsPositions[i].groupId &&
+					    previousHighlight.time == pathArrowsPositions[i].time)
 					{
 						pathArrowsPositions[i].state = ArrowState.Highlight;
 						_currentHighlightArrow = i;
@@ -839,13 +839,13 @@ namespace ParkingGame.Traffic_v2
 				float arrowRotationXAngle = 1f;
 				Direction turnDirection = Direction.Straight;
 
-				if (PathPoints[ptrafId].groupId != PathPoints[ptrafId + 1].groupId)
+				if (PathPoints[pathPointIndex].groupId != PathPoints[pathPointIndex + 1].groupId)
 				{
-					var trafGroup = TrafficManager.Instance.trafficGroups[PathPoints[ptrafId].groupId];
+					var trafGroup = TrafficManager.Instance.trafficGroups[PathPoints[pathPointIndex].groupId];
 
 					for (int g = 0; g < trafGroup.NextGroups.Count; g++)
 					{
-						if (trafGroup.NextGroups[g].group.groupId == PathPoints[ptrafId + 1].groupId)
+						if (trafGroup.NextGroups[g].group.groupId == PathPoints[pathPointIndex + 1].groupId)
 						{
 							turnDirection = trafGroup.NextGroups[g].direction;
 							break;
@@ -897,10 +897,10 @@ namespace ParkingGame.Traffic_v2
 
 				// The leftover distance carries into the next segment: with length 2.5 and step 1,
 				// an offset of 3 becomes 0.5.
-				if (playerTrafficPointDist >= PathPoints[ptrafId + 1].transitionLength)
+				if (playerTrafficPointDist >= PathPoints[pathPointIndex + 1].transitionLength)
 				{
-					playerTrafficPointDist -= PathPoints[ptrafId + 1].transitionLength;
-					ptrafId++;
+					playerTrafficPointDist -= PathPoints[pathPointIndex + 1].transitionLength;
+					pathPointIndex++;
 				}
 
 				_currentPathArrowCount++;
@@ -931,42 +931,42 @@ namespace ParkingGame.Traffic_v2
 				return;
 			}
 
-			int ptrafId = ClosestPoint.pointId;
+			int arrowIndex = ClosestPoint.pointId;
 			int k = 0;
 			// Lifts arrows 0.2 above the road surface.
-			Vector3 pos = new Vector3(0, 0.2f,0);
-			bool flag = false;
+			Vector3 heightOffset = new Vector3(0, 0.2f,0);
+			bool passedPlayerPoint = false;
 
 			// Each pass advances either the data index or the pool slot, so the loop ends. Pool
 			// slots without data are hidden.
 			while (k < gpsArrowPoosSize)
 			{
-				if (k < _currentPathArrowCount && ptrafId < _currentPathArrowCount)
+				if (k < _currentPathArrowCount && arrowIndex < _currentPathArrowCount)
 				{
-					if (pathArrowsPositions[ptrafId].groupId != ClosestPoint.groupId ||
-					    pathArrowsPositions[ptrafId].pointId > ClosestPoint.pointId ||
-					    pathArrowsPositions[ptrafId].pointId == ClosestPoint.pointId &&
-					    pathArrowsPositions[ptrafId].time >= TimeOnCurve ||
-					    pathArrowsPositions[ptrafId].pointId < ClosestPoint.pointId && flag)
+					if (pathArrowsPositions[arrowIndex].groupId != ClosestPoint.groupId ||
+					    pathArrowsPositions[arrowIndex].pointId > ClosestPoint.pointId ||
+					    pathArrowsPositions[arrowIndex].pointId == ClosestPoint.pointId &&
+					    pathArrowsPositions[arrowIndex].time >= TimeOnCurve ||
+					    pathArrowsPositions[arrowIndex].pointId < ClosestPoint.pointId && passedPlayerPoint)
 					{
 						// Once an arrow at or past the player's point is shown, later arrows with
 						// lower point ids (on following groups) are shown too.
-						if (pathArrowsPositions[ptrafId].pointId >= ClosestPoint.pointId)
+						if (pathArrowsPositions[arrowIndex].pointId >= ClosestPoint.pointId)
 						{
-							flag = true;
+							passedPlayerPoint = true;
 						}
 
 						_arrowPoolRenderers[k].enabled = true;
-						_arrowPool[k].position = pathArrowsPositions[ptrafId].position + pos;
-						_arrowPool[k].rotation = pathArrowsPositions[ptrafId].rotation;
+						_arrowPool[k].position = pathArrowsPositions[arrowIndex].position + heightOffset;
+						_arrowPool[k].rotation = pathArrowsPositions[arrowIndex].rotation;
 						_arrowPoolRenderers[k].sharedMaterial =
-							pathArrowsPositions[ptrafId].state == ArrowState.Default
+							pathArrowsPositions[arrowIndex].state == ArrowState.Default
 								? defaultArrowMaterial
 								: highlightArrowMaterial;
 						k++;
 					}
 
-					ptrafId++;
+					arrowIndex++;
 				}
 				else
 				{
