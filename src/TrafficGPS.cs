@@ -48,7 +48,7 @@ namespace ParkingGame.Traffic_v2
 				// Re-plans when the group is unset or changes. It also re-plans when start and
 				// target share a group and the player is already past the target point, since the
 				// route must then loop back round.
-				if (_startGroup == null || _startGroup != value || (value != _startGroup || (value == _targetGroup && ClosestPoint != null && TargetPoint != null && ClosestPoint.pointId > TargetPoint.pointId)))
+				if (_startGroup == null || _startGroup != value || (value == _targetGroup && ClosestPoint != null && TargetPoint != null && ClosestPoint.pointId > TargetPoint.pointId))
 				{
 					_startGroup = value;
 
@@ -274,8 +274,6 @@ namespace ParkingGame.Traffic_v2
 				return;
 			}
 
-			var doForceNew = forceNew;
-
 			FindClosestTrafficPoints(GameManager.Instance.Vehicle.transform.position);
 
 			if (_tmpClosestPoint != null && _tmpClosestNextPoint != null)
@@ -296,7 +294,7 @@ namespace ParkingGame.Traffic_v2
 					if (ClosestPoint == null || _tmpClosestPoint != ClosestPoint)
 					{
 						_isUpdating = true;
-						doForceNew = true;
+						forceNew = true;
 						// A dot below -0.1 means the car faces more than about 96 degrees away
 						// from the lane direction.
 						isPlayerDrivingUpstream =
@@ -306,7 +304,7 @@ namespace ParkingGame.Traffic_v2
 				}
 			}
 
-			if (doForceNew)
+			if (forceNew)
 			{
 				// String form is required so that StopCoroutine can stop a coroutine started by
 				// name; restarting drops an update that is still waiting.
@@ -410,12 +408,11 @@ namespace ParkingGame.Traffic_v2
 			if (Vector3.Dot(secondSectionDir, playerDir.normalized) >= 0 &&
 			    Vector3.Dot(p1ToP2, playerToP2) >= 0)
 			{
-				float val = float.PositiveInfinity;
 				// Component of p1-to-player perpendicular to the segment; its squared length is
 				// the squared distance to the line.
-				Vector3 q = -1f * playerDir -
-				            Vector3.Dot(-1f * playerDir, secondSectionDir) * secondSectionDir;
-				val = q.sqrMagnitude;
+				Vector3 q = -playerDir -
+				            Vector3.Dot(-playerDir, secondSectionDir) * secondSectionDir;
+				float val = q.sqrMagnitude;
 				
 				// Squared distance limit: lineWidth 3 allows 9 + 3 = 12, about 3.46 units from the
 				// lane line.
@@ -514,7 +511,7 @@ namespace ParkingGame.Traffic_v2
 
 				// Position and TimeOnCurve update only when the projection falls strictly inside
 				// the segment; otherwise the last values stay.
-				if (Vector3.Dot(d, pointDir) > 0 && Vector3.Dot(-1f * d, nextPointDir) > 0)
+				if (Vector3.Dot(d, pointDir) > 0 && Vector3.Dot(-d, nextPointDir) > 0)
 				{
 					ClosestPositionOnRoad = p;
 					// Fraction of the segment covered: 2 units along an 8-unit transition gives
@@ -864,12 +861,9 @@ namespace ParkingGame.Traffic_v2
 						if (turnDirection == Direction.Right)
 						{
 							arrowRotationXAngle *= -1;
-							pathArrowsPositions[i].position.y += arrowRotationXAngle / 45f;
 						}
-						else
-						{
-							pathArrowsPositions[i].position.y += arrowRotationXAngle / 45f;
-						}
+
+						pathArrowsPositions[i].position.y += arrowRotationXAngle / 45f;
 					}
 				}
 
